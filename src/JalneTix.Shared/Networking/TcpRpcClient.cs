@@ -98,7 +98,7 @@ namespace JalneTix.Shared.Networking
                     catch { break; }
                 }
             }
-            Disconnect();
+            if (!token.IsCancellationRequested) Disconnect();
         }
 
         public async Task SendAsync(string json)
