@@ -10,7 +10,7 @@ namespace JalneTix.Shared.Networking
     public class TcpRpcClient
     {
         private TcpClient _client;
-        private System.Threading.CancellationTokenSource _cts;
+        private CancellationTokenSource _cts;
         private NetworkStream _stream;
 
         public event Action<string> OnMessageReceived;
@@ -24,7 +24,7 @@ namespace JalneTix.Shared.Networking
         public async Task ConnectAsync(string serverIp, int port, int timeoutMs = 2500)
         {
             Disconnect();
-            _cts = new System.Threading.CancellationTokenSource();
+            _cts = new CancellationTokenSource();
 
             try 
             {
@@ -37,7 +37,7 @@ namespace JalneTix.Shared.Networking
                 if (finishedTask == timeoutTask)
                 {
                     Disconnect();
-                    throw new System.TimeoutException(string.Format("Koneksi TCP ke {0}:{1} Waktu Habis ({2}s).", serverIp, port, (timeoutMs / 1000.0).ToString("0.0")));
+                    throw new TimeoutException(string.Format("Koneksi TCP ke {0}:{1} Waktu Habis ({2}s).", serverIp, port, (timeoutMs / 1000.0).ToString("0.0")));
                 }
 
                 await connectTask;
@@ -68,11 +68,11 @@ namespace JalneTix.Shared.Networking
             OnDisconnected?.Invoke();
         }
 
-        private async Task ReadLoopAsync(System.Threading.CancellationToken token)
+        private async Task ReadLoopAsync(CancellationToken token)
         {
             if (_stream == null) return;
 
-            using (BinaryReader reader = new BinaryReader(_stream, System.Text.Encoding.UTF8, leaveOpen: true))
+            using (BinaryReader reader = new BinaryReader(_stream, Encoding.UTF8, leaveOpen: true))
             {
                 while (!token.IsCancellationRequested && IsConnected)
                 {
@@ -91,7 +91,7 @@ namespace JalneTix.Shared.Networking
                         }
                         else
                         {
-                            string jsonPayload = System.Text.Encoding.UTF8.GetString(buffer);
+                            string jsonPayload = Encoding.UTF8.GetString(buffer);
                             OnMessageReceived?.Invoke(jsonPayload);
                         }
                     }
@@ -105,7 +105,7 @@ namespace JalneTix.Shared.Networking
         {
             if (_stream == null || !IsConnected) return;
             try {
-                byte[] body = System.Text.Encoding.UTF8.GetBytes(json);
+                byte[] body = Encoding.UTF8.GetBytes(json);
                 byte[] len = BitConverter.GetBytes(body.Length);
                 await _stream.WriteAsync(len, 0, len.Length);
                 await _stream.WriteAsync(body, 0, body.Length);
