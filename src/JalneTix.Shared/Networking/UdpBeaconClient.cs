@@ -184,8 +184,8 @@ namespace JalneTix.Shared.Networking
                         byte[] data = Encoding.UTF8.GetBytes(json);
 
                         // 1. Primary / Global Broadcast Address (255.255.255.255)
-                        var pingDestination = new IPEndPoint(IPAddress.Broadcast, _port + 1);
-                        await udpClient.SendAsync(data, data.Length, pingDestination);
+                        var broadcastDestination = new IPEndPoint(IPAddress.Broadcast, _port + 1);
+                        await udpClient.SendAsync(data, data.Length, broadcastDestination);
 
                         // 2. Subnet-Specific Broadcast Addresses
                         var subnetBroadcasts = GetSubnetBroadcastAddresses();
